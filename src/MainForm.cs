@@ -304,6 +304,9 @@ namespace HanCut {
 
         private void ApplyPoem() {
             P.SetPoem(poemBox.Text);
+            // The canvas follows the new poem's length at once, so the band starts below its last
+            // line and the first slip dug from it lands on the band.
+            P.AutoSize();
             digPanel.Rebuild();
         }
 

@@ -94,10 +94,12 @@ namespace HanCut.Tests
         {
             using (MainForm f = Open())
             {
-                PoemBox(f).Text = "春眠不觉晓\r\n处处闻啼鸟";
+                PoemBox(f).Text = "春眠不觉晓\r\n处处闻啼鸟" + string.Concat(Enumerable.Repeat("\r\n夜来风雨声", 14));
                 Btn(f, "应用诗句").PerformClick();
                 Project p = Canvas(f).P;
-                Assert.Equal(new[] { "春眠不觉晓", "处处闻啼鸟" }, p.Lines);
+                Assert.Equal(16, p.Lines.Count);
+                Assert.Equal("处处闻啼鸟", p.Lines[1]);
+                Assert.True(p.BandTop >= p.TopMargin + p.Lines.Count * p.LineHeight);
                 Assert.Equal("", p.DugString());
                 Assert.Empty(p.Pieces);
                 Assert.Equal("", DugBox(f).Text);
