@@ -15,11 +15,11 @@ namespace HanCut
             using (Bitmap bmp = new Bitmap(1, 1))
             using (Graphics g = Graphics.FromImage(bmp))
             using (Font font = p.MakeFont(fontSize))
+            // Typographic format drops GDI+ padding, so summed glyph widths match the drawn
+            // line.
+            using (StringFormat sf = StringFormat.GenericTypographic)
             {
                 g.TextRenderingHint = TextRenderingHint.AntiAlias;
-                // Typographic format drops GDI+ padding, so summed glyph widths match the drawn
-                // line.
-                StringFormat sf = StringFormat.GenericTypographic;
                 float y = p.TopMargin;
                 for (int li = 0; li < p.Lines.Count; li++)
                 {
@@ -51,9 +51,9 @@ namespace HanCut
             using (Bitmap bmp = new Bitmap(1, 1))
             using (Graphics g = Graphics.FromImage(bmp))
             using (Font font = p.MakeFont(p.PoemSize))
+            using (StringFormat sf = StringFormat.GenericTypographic)
             {
                 g.TextRenderingHint = TextRenderingHint.AntiAlias;
-                StringFormat sf = StringFormat.GenericTypographic;
                 for (int i = 0; i < line.Length; i++) len += Advance(g, font, line[i], sf);
             }
             return len;

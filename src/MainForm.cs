@@ -414,16 +414,17 @@ namespace HanCut {
         }
 
         private void Export() {
-            SaveFileDialog dlg = new SaveFileDialog();
-            dlg.Filter = "PNG 图片|*.png";
-            dlg.FileName = "剪诗海报.png";
-            if (dlg.ShowDialog() != DialogResult.OK) return;
-            try {
-                // Rendering and saving share one try block, so a failure in either one is reported
-                // and the bitmap is still disposed.
-                using (Bitmap bmp = Renderer.Render(P, true)) { bmp.Save(dlg.FileName, ImageFormat.Png); }
-                MessageBox.Show("已保存：\n" + dlg.FileName, "导出成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
-            } catch (Exception ex) { MessageBox.Show(ex.Message, "导出失败", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            using (SaveFileDialog dlg = new SaveFileDialog()) {
+                dlg.Filter = "PNG 图片|*.png";
+                dlg.FileName = "剪诗海报.png";
+                if (dlg.ShowDialog() != DialogResult.OK) return;
+                try {
+                    // Rendering and saving share one try block, so a failure in either one is reported
+                    // and the bitmap is still disposed.
+                    using (Bitmap bmp = Renderer.Render(P, true)) { bmp.Save(dlg.FileName, ImageFormat.Png); }
+                    MessageBox.Show("已保存：\n" + dlg.FileName, "导出成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                } catch (Exception ex) { MessageBox.Show(ex.Message, "导出失败", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            }
         }
     }
 }
