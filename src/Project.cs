@@ -78,7 +78,7 @@ namespace HanCut
         {
             List<LayoutItem> layout = LayoutUtil.Build(this, PoemSize);
             Dictionary<long, LayoutItem> map = new Dictionary<long, LayoutItem>();
-            foreach (LayoutItem it in layout) { var l = it as LayoutItem; map[Key(l.Line, l.Index)] = l; }
+            foreach (LayoutItem it in layout) map[Key(it.Line, it.Index)] = it;
 
             // 已存在的片：更新大小/字符、去掉文本里已不存在的
             for (int i = Pieces.Count - 1; i >= 0; i--)
@@ -100,15 +100,14 @@ namespace HanCut
             // 只为「这一偏」里挖出的字加片
             foreach (LayoutItem it in layout)
             {
-                var l = it as LayoutItem;
                 // Whitespace never gets a slip even if marked dug.
-                if (Digger.IsWhite(l.Ch)) continue;
-                if (!IsDug(l.Line, l.Index)) continue;
+                if (Digger.IsWhite(it.Ch)) continue;
+                if (!IsDug(it.Line, it.Index)) continue;
                 bool exists = false;
-                foreach (Piece p in Pieces) if (p.Line == l.Line && p.Index == l.Index) { exists = true; break; }
+                foreach (Piece p in Pieces) if (p.Line == it.Line && p.Index == it.Index) { exists = true; break; }
                 if (exists) continue;
 
-                Piece np = new Piece { Line = l.Line, Index = l.Index, Ch = l.Ch, W = l.Rect.Width, H = l.Rect.Height };
+                Piece np = new Piece { Line = it.Line, Index = it.Index, Ch = it.Ch, W = it.Rect.Width, H = it.Rect.Height };
                 PlaceFree(np);
                 Pieces.Add(np);
             }
