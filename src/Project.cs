@@ -237,7 +237,7 @@ namespace HanCut
             float bandH = rows * pitch;
             // Rows are centred vertically in the band, but never closer than one margin to its
             // top.
-            float topBepy = BandTop + Math.Max(margin, (CanvasH - BandTop - bandH) / 2);
+            float top = BandTop + Math.Max(margin, (CanvasH - BandTop - bandH) / 2);
             float totalW = cols * pitch;
             float left = Math.Max(margin, (CanvasW - totalW) / 2);
             for (int i = 0; i < ordered.Count; i++)
@@ -245,7 +245,7 @@ namespace HanCut
                 int row = i / cols, col = i % cols;
                 Piece p = ordered[i];
                 p.X = left + col * pitch + (pitch - p.W) / 2;
-                p.Y = topBepy + row * pitch + (pitch - p.H) / 2;
+                p.Y = top + row * pitch + (pitch - p.H) / 2;
                 p.Rot = 0;
             }
         }
