@@ -166,7 +166,7 @@ namespace HanCut {
             panel.Controls.Add(cmbFont);
 
             panel.Controls.Add(MkLabel("配色", 186, 12));
-            for (int k = 0; k < 4; k++) {
+            for (int k = 0; k < swatches.Length; k++) {
                 Button sw = new Button();
                 sw.SetBounds(222 + k * 34, 8, 30, 24);
                 sw.FlatStyle = FlatStyle.Flat; sw.BackColor = ThemeBand[k];
@@ -381,7 +381,7 @@ namespace HanCut {
             canvas.InvalidateCache();
             // Swatch colours are reapplied on every refresh so the buttons always show the theme
             // colours.
-            for (int k = 0; k < 4; k++) if (swatches[k] != null) swatches[k].BackColor = ThemeBand[k];
+            for (int k = 0; k < swatches.Length; k++) if (swatches[k] != null) swatches[k].BackColor = ThemeBand[k];
         }
 
         private void ToggleScript() {
