@@ -14,9 +14,9 @@ namespace HanCut
                 Project p = new Project();
                 // Demo poem; the sentence dug below must be findable in it character by character,
                 // or AutoDig stops at the first absent one.
-                p.SetPoem("　　才饮长沙水，又食武昌鱼。\n万里长江横渡，极目楚天舒。\n不管风吹浪打，胜似闲庭信步，\n今日得宽馀。\n子在川上曰：逝者如斯夫！\n　　风樯动，龟蛇静，起宏图。\n一桥飞架南北，天堑变通途。\n更立西江石壁，截断巫山云雨，\n高峡出平湖。\n神女应无恙，当惊世界殊。");
+                p.SetPoem(SampleData.Poem);
                 string missing;
-                Digger.AutoDig(p, "今日风浪起，长江水不平。", out missing);
+                Digger.AutoDig(p, SampleData.Sentence, out missing);
                 // Pieces are created only after digging, since SyncPieces adds pieces only for dug
                 // cells.
                 p.SyncPieces();
