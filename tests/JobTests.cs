@@ -9,7 +9,7 @@ using Xunit;
 
 namespace HanCut.Tests
 {
-    /// <summary>One test a job of ../shared/jobs.md, through MainForm as the program joins it.</summary>
+    /// <summary>One test a job of the program, through MainForm as the program joins it.</summary>
     public class JobTests
     {
         internal static MainForm Open()
